@@ -160,6 +160,8 @@ namespace ParaWriter
 			while(i < JobCnt)
 			{
 				Console.WriteLine("Starting job #" + i.ToString());
+				// set before the request: the reply may come before the call returns
+				WaitingForRsp = true;
 
 				if(Service[i] < 0)
 				{
@@ -205,7 +207,6 @@ namespace ParaWriter
 						myServ.CANopenValueWriteRequest(Channel, Node, ParaIdx[i], ParaValue[i], SetSubIdx[i], i);
 					}
                 }
-                WaitingForRsp = true;
                 // significant results available !
 				while(WaitingForRsp)
 				{
