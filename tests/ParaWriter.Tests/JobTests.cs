@@ -64,6 +64,15 @@ namespace ParaWriter.Tests
 			return (p.ExitCode & 0xFF, p.StandardOutput.ReadToEnd());
 		}
 
+		// count write jobs of one service
+		string[] Writes(int count, string service)
+		{
+			string[] args = { Host, port, "1" };
+			for (int i = 0; i < count; i++)
+				args = [.. args, "0x100", service, "5"];
+			return args;
+		}
+
 		static int Attempts(string output)
 		{
 			return output.Split("Starting job #0").Length - 1;
@@ -77,10 +86,7 @@ namespace ParaWriter.Tests
 		public void WritesThenReadsBack(string service, string other, string value)
 		{
 			// eight writes and no read
-			string[] args = { Host, port, "1" };
-			for (int i = 0; i < 8; i++)
-				args = [.. args, "0x100", service, "5"];
-			Assert.Equal(0, Run(args).code);
+			Assert.Equal(0, Run(Writes(8, service)).code);
 
 			(int code, string output) = Run(Host, port, "1", "0x200", service, value, "0x200", other, "99", "0x200", service, "read");
 			Assert.Equal(42, code);
@@ -99,10 +105,7 @@ namespace ParaWriter.Tests
 		public void ImplausibleArgumentCountGivesMinus17()
 		{
 			Assert.Equal(-17 & 0xFF, Run(Host, port, "1", "0x100", "i").code);
-			string[] args = { Host, port, "1" };
-			for (int i = 0; i < 9; i++)
-				args = [.. args, "0x100", "i", "5"];
-			Assert.Equal(-17 & 0xFF, Run(args).code);
+			Assert.Equal(-17 & 0xFF, Run(Writes(9, "i")).code);
 		}
 
 		[Theory]
