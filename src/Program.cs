@@ -41,6 +41,7 @@ namespace ParaWriter
 		int Node;
 
 		int JobCnt;
+		bool ArgError;
 
 		// max jobs = 8 !!!
 		short[] ParaIdx;
@@ -124,6 +125,10 @@ namespace ParaWriter
 				if(prog.JobCnt > 7 && j > 3)
 					return ResultCountNotPlausible;
             }
+
+			// a number that does not parse makes the arguments implausible
+			if(prog.ArgError)
+				return ResultCountNotPlausible;
 
             i = prog.run();
             return i;
@@ -289,9 +294,8 @@ namespace ParaWriter
 				}
 				if (s.StartsWith("0x"))
 				{
-					// TrimStart removes every leading '0' and 'x', so "0x0a" becomes "a", which is
-					// 10.
-					s = s.TrimStart(new char[] { '0', 'x' });
+					// "0x0a" becomes "0a", which is 10.
+					s = s.Substring(2);
 					style = NumberStyles.HexNumber;
 				}
 
@@ -299,7 +303,8 @@ namespace ParaWriter
 			}
 			catch
 			{
-				// Text that does not parse yields 0 rather than an error.
+				// Text that does not parse is an argument error.
+				ArgError = true;
 				return 0;
 			}
 		}

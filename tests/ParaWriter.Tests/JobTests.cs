@@ -102,9 +102,13 @@ namespace ParaWriter.Tests
 		}
 
 		[Fact]
-		public void ImplausibleArgumentCountGivesMinus17()
+		public void ImplausibleArgumentsGiveMinus17()
 		{
 			Assert.Equal(-17 & 0xFF, Run(Host, port, "1", "0x100", "i").code);
+			// a mistyped number writes nothing
+			(int code, string output) = Run(Host, port, "1", "0x100", "i", "4z");
+			Assert.Equal(-17 & 0xFF, code);
+			Assert.DoesNotContain("Opening", output);
 			Assert.Equal(-17 & 0xFF, Run(Writes(9, "i")).code);
 		}
 
