@@ -30,7 +30,7 @@ namespace ParaWriter
 		int RetryCnt;
 
 		// only one request at a time, so this "works" !!!
-		bool WaitingForRsp;
+		volatile bool WaitingForRsp;
 		ReqEntry Response;
 		string RspText;
 		int[] RspData;
@@ -313,11 +313,11 @@ namespace ParaWriter
 		// callback interface
 		void IServicesCallback.ServiceResponse(ReqEntry rsp, string text, params int[] data)
 		{
-			// The flag is cleared here, and run() then reads Response and RspData.
-			WaitingForRsp = false;
+			// Store the reply first: once the flag is cleared, run() reads Response and RspData.
             Response = rsp;
 			RspText = text;
 			RspData = data;
+			WaitingForRsp = false;
 		}
 
 	}
