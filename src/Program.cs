@@ -116,7 +116,7 @@ namespace ParaWriter
 				}
                 else
                 {
-					prog.ParaValue[prog.JobCnt] = (int)prog.parseText(s);
+					prog.ParaValue[prog.JobCnt] = prog.parseText(s);
 				}
 
 				prog.JobCnt++;
@@ -240,7 +240,7 @@ namespace ParaWriter
 				}
 				else // <= 0
 				{
-					ReturnCode = (int)Response.result;
+					ReturnCode = Response.result;
 				}
 
 				if (ReturnCode != ResultOk)
