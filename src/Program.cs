@@ -130,8 +130,7 @@ namespace ParaWriter
 			if(prog.ArgError)
 				return ResultCountNotPlausible;
 
-            i = prog.run();
-            return i;
+            return prog.run();
 		}
 
 		int run()
